@@ -243,6 +243,14 @@ namespace MapRadar
             ClientSettings.ClusterRadius.Value = Mathf.Round(Slider("Радиус группы", ClientSettings.ClusterRadius.Value, 0f, 60f, "0 м", false));
             ClientSettings.ClusterMobs.Value   = Toggle("Группировать мобов тоже", ClientSettings.ClusterMobs.Value, false);
             GUILayout.Label("Одинаковые объекты рядом сливаются в одну метку, на большой карте подпись «Морошка x7». Чем больше группа — тем крупнее иконка. 0 м — без группировки.", sDim);
+
+            Header("Диагностика");
+            GUILayout.BeginHorizontal();
+            if (GUILayout.Button("Записать карту в лог при открытии", sButton, GUILayout.Width(300f)))
+                RadarTracker.DumpOnMapOpen = true;
+            if (GUILayout.Button("Удалить старые копии меток", sButton, GUILayout.Width(260f)))
+                RadarTracker.CleanupLegacyPins();
+            GUILayout.EndHorizontal();
         }
 
         // ───────────────────── список типов с группами ────────────────────────
