@@ -251,11 +251,11 @@ namespace UnityEngine
             GUI.RunEvents(Live());
         }
 
-        /// <summary>Quits: OnApplicationQuit, then every object is destroyed (OnDestroy).</summary>
+        /// <summary>Quits: OnApplicationQuit, then every object is destroyed (OnDestroy), the newest first.</summary>
         public static void Quit()
         {
             foreach (var b in Live()) Send(b, "OnApplicationQuit");
-            foreach (var b in Behaviours.ToList()) if (b) Object.Destroy(b.gameObject.transform.root());
+            foreach (var b in Enumerable.Reverse(Behaviours.ToList())) if (b) Object.Destroy(b.gameObject.transform.root());
             Behaviours.Clear();
             GUI.Reset();
         }

@@ -261,9 +261,10 @@ namespace UnityEngine
         }
 
         /// <summary>Clicks the shown button whose text holds text (a press and a release at its centre) and runs a frame.</summary>
-        public static void Click(string text)
+        public static void Click(string text) => Click(Find(text, "button") ?? throw new InvalidOperationException("Нет кнопки: " + text));
+
+        public static void Click(Control c)
         {
-            var c = Find(text, "button") ?? throw new InvalidOperationException("Нет кнопки: " + text);
             Press(c.Rect.center);
             Release(c.Rect.center);
             Frame();
