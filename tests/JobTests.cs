@@ -56,6 +56,7 @@ public class JobTests : WorldTest
     {
         var bush = Spawn(ExampleWorld.RaspberryBush, 5, 5);
         Spawn(ExampleWorld.Stone, -5, 5);
+        Spawn(ExampleWorld.RaspberryBush, 100, 0);
         Frames();
         Assert.Equal(new[] { "Малина" }, PinNames);
         bush.GetComponent<Pickable>().Pick();
@@ -186,12 +187,7 @@ public class JobTests : WorldTest
     {
         OpenTab("Мобы");
         Engine.Click("✎ Расставить");
-        var handle = Engine.Shown.TakeWhile(c => !c.Text.StartsWith("Эйктюр")).Last(c => c.Text == "≡");
-        var header = Engine.Next(Engine.Find("Чёрный лес", "button"), "label");
-        Engine.Press(handle.Rect.center);
-        Engine.Drag(header.Rect.center);
-        Engine.Release(header.Rect.center);
-        Engine.Frame();
+        DragRow("Эйктюр", Engine.Next(Engine.Find("Чёрный лес", "button"), "label"));
         Engine.Click("Применить");
         Assert.Contains("Layout = Greydwarf:3:-1:1;Eikthyr:3:-1:2", ConfigText);
 

@@ -70,6 +70,16 @@ public abstract class WorldTest : IDisposable
     protected string MemoryFile => Path.Combine(Config, "MapRadar", "Midgard__Ragnar.txt");
     protected string ConfigText => File.ReadAllText(Path.Combine(Config, "Brat.MapRadar.cfg"));
 
+    /// <summary>Drags a row of the type list by its «≡» and drops it onto a control.</summary>
+    protected static void DragRow(string row, Engine.Control onto)
+    {
+        var handle = Engine.Shown.TakeWhile(c => !c.Text.StartsWith(row)).Last(c => c.Text == "≡");
+        Engine.Press(handle.Rect.center);
+        Engine.Drag(onto.Rect.center);
+        Engine.Release(onto.Rect.center);
+        Engine.Frame();
+    }
+
     protected static void OpenTab(string tab)
     {
         if (!RadarMenu.IsOpen) ModHub.ModHubAPI.Press("Radar");
