@@ -46,7 +46,7 @@ namespace UnityEngine
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
-            Engine.Behaviours.OfType<T>().Where(b => b && ((Component)(Object)b).gameObject.activeInHierarchy).ToArray();
+            Engine.Behaviours.Where(b => b && b.gameObject.activeInHierarchy).OfType<T>().ToArray();
 
         private static bool Alive(Object o) => !ReferenceEquals(o, null) && !o._destroyed;
         public static bool operator ==(Object a, Object b) =>
@@ -286,7 +286,6 @@ namespace UnityEngine
         public static Vector2 zero => new Vector2(0, 0);
         public static Vector2 one => new Vector2(1, 1);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public override bool Equals(object o) => o is Vector2 v && v == this;
@@ -370,7 +369,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
         public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
         public void SetPixels(Color[] colors) => colors.CopyTo(_pixels, 0);
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
     }
 

@@ -72,6 +72,10 @@ public class JobTests : WorldTest
         Player.transform.position = new Vector3(2000, 0, 2000);
         Frames();
         Assert.Equal(new[] { "Малина" }, PinNames);
+        ZNet.instance.m_worldName = "Other";
+        Frames();
+        Assert.Empty(PinNames);
+        ZNet.instance.m_worldName = "Midgard";
 
         Engine.Quit();
         Assert.Equal("RaspberryBush|5|0|5\n", File.ReadAllText(MemoryFile));

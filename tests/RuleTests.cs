@@ -155,6 +155,7 @@ public class RuleTests : WorldTest
         int At(string text) => Engine.Shown.ToList().FindIndex(c => c.Text.StartsWith(text));
 
         Engine.Click(Engine.Next(Engine.Find("Серый карлик"), "button"));
+        Assert.True(At("Серый карлик") < At("Эйктюр"));
         Engine.Click(Engine.Next(Engine.Next(Engine.Find("Эйктюр"), "button"), "button"));
         Assert.True(At("Серый карлик") < At("Эйктюр"));
         Engine.Click(Engine.Next(Engine.Find("Эйктюр"), "button"));
