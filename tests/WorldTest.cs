@@ -42,6 +42,7 @@ public abstract class WorldTest : IDisposable
         Menu.s_open = false;
         Engine.Quit();
         Console.SetOut(_console);
+        if (Directory.Exists(Config)) Directory.Delete(Config, true);
     }
 
     protected static GameObject Spawn(GameObject prefab, float x, float z, int level = 1)
