@@ -249,7 +249,7 @@ namespace UnityEngine
 
         /// <summary>The first control of the kind shown after c.</summary>
         public static Control Next(Control c, string kind) =>
-            GUI.Shown.Skip(GUI.Shown.ToList().IndexOf(c) + 1).FirstOrDefault(x => x.Kind == kind);
+            GUI.Shown.Skip(GUI.Shown.IndexOf(c) + 1).FirstOrDefault(x => x.Kind == kind);
 
         public static void Press(Vector2 p) => GUI.Queued.Add(new Event { type = EventType.MouseDown, mousePosition = p });
         public static void Drag(Vector2 p) => GUI.Queued.Add(new Event { type = EventType.MouseDrag, mousePosition = p });
