@@ -106,9 +106,9 @@ internal static class ResourceMemory
             var sb = new System.Text.StringBuilder();
             foreach (var s in Spots.Values)
                 sb.Append(s.Prefab).Append('|')
-                  .Append(s.Pos.x.ToString("0.##", CultureInfo.InvariantCulture)).Append('|')
+                  .Append(s.Pos.x.ToString("R", CultureInfo.InvariantCulture)).Append('|')
                   .Append(s.Pos.y.ToString("0.##", CultureInfo.InvariantCulture)).Append('|')
-                  .Append(s.Pos.z.ToString("0.##", CultureInfo.InvariantCulture)).Append('\n');
+                  .Append(s.Pos.z.ToString("R", CultureInfo.InvariantCulture)).Append('\n');
             string path = FilePath(_fileKey);
             File.WriteAllText(path + ".tmp", sb.ToString());
             // File.Move here does not overwrite, so the old file is deleted first.

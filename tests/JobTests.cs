@@ -67,7 +67,7 @@ public class JobTests : WorldTest
     [Fact]
     public void ResourceMemory_KeepsFoundResourcesAcrossSessionsUntilForgotten()
     {
-        Spawn(ExampleWorld.RaspberryBush, 5, 5);
+        Spawn(ExampleWorld.RaspberryBush, 5.254f, 5);
         Frames();
         Player.transform.position = new Vector3(2000, 0, 2000);
         Frames();
@@ -78,10 +78,13 @@ public class JobTests : WorldTest
         ZNet.instance.m_worldName = "Midgard";
 
         Engine.Quit();
-        Assert.Equal("RaspberryBush|5|0|5\n", File.ReadAllText(MemoryFile));
+        Assert.Equal("RaspberryBush|5.254|0|5\n", File.ReadAllText(MemoryFile));
         Start();
+        // The game places the same bush again, on the very spot that was saved.
+        Spawn(ExampleWorld.RaspberryBush, 5.254f, 5);
         Frames();
         Assert.Equal(new[] { "Малина" }, PinNames);
+        Player.transform.position = new Vector3(2000, 0, 2000);
 
         OpenTab("Мои настройки");
         Engine.Click("Забыть всё в этом мире");
