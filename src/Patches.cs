@@ -1,5 +1,5 @@
 using System;
-using HarmonyX = HarmonyLib;
+using HarmonyLib;
 using UnityEngine;
 
 namespace MapRadar;
@@ -8,7 +8,7 @@ namespace MapRadar;
 // поехала, мод всё равно грузится, а в лог уходит предупреждение.
 internal static class Patches
 {
-    public static void Apply(HarmonyX.Harmony h)
+    public static void Apply(Harmony h)
     {
         Post(h, typeof(ZNetScene), "Awake",            nameof(ZNetScene_Awake));
         Post(h, typeof(ZNet),      "OnDestroy",        nameof(ZNet_OnDestroy));
@@ -28,20 +28,20 @@ internal static class Patches
         Post(h, typeof(Destructible), "Awake",         nameof(Resource_Awake));
     }
 
-    private static void Post(HarmonyX.Harmony h, Type type, string method, string patch)
+    private static void Post(Harmony h, Type type, string method, string patch)
     {
-        var m = HarmonyX.AccessTools.Method(type, method);
+        var m = AccessTools.Method(type, method);
         if (m == null) { MapRadarPlugin.Log.LogWarning($"Не найден {type.Name}.{method} — эта часть мода работать не будет"); return; }
         // The null check covers only the target method. The patch name must match a static method
         // of Patches.
-        h.Patch(m, postfix: new HarmonyX.HarmonyMethod(typeof(Patches), patch));
+        h.Patch(m, postfix: new HarmonyMethod(typeof(Patches), patch));
     }
 
-    private static void Pre(HarmonyX.Harmony h, Type type, string method, string patch)
+    private static void Pre(Harmony h, Type type, string method, string patch)
     {
-        var m = HarmonyX.AccessTools.Method(type, method);
+        var m = AccessTools.Method(type, method);
         if (m == null) { MapRadarPlugin.Log.LogWarning($"Не найден {type.Name}.{method} — эта часть мода работать не будет"); return; }
-        h.Patch(m, prefix: new HarmonyX.HarmonyMethod(typeof(Patches), patch));
+        h.Patch(m, prefix: new HarmonyMethod(typeof(Patches), patch));
     }
 
     // Блокировка ввода: TakeInput возвращает false + курсор отпущен — мышь идёт в наш GUI.
