@@ -24,10 +24,9 @@ public class MapRadarPlugin : BaseUnityPlugin
         Instance = this;
         Log      = Logger;
 
-        // Config and base.Config are the same file, so both sets of settings share one config
-        // file. Both must be bound before patches run.
+        // Both sets of settings share one config file. Both must be bound before patches run.
         ClientSettings.Bind(Config);
-        RadarSettings.Bind(base.Config);
+        RadarSettings.Bind(Config);
 
         _harmony = new HarmonyLib.Harmony(GUID);
         Patches.Apply(_harmony);
