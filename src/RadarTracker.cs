@@ -462,7 +462,7 @@ namespace MapRadar
             {
                 // Only Icon3 pins not created in this session are checked, so current pins are
                 // never touched.
-                if (!(!OurPins.Contains(p) && p.m_type == Minimap.PinType.Icon3)) continue;
+                if (OurPins.Contains(p) || p.m_type != Minimap.PinType.Icon3) continue;
                 if (string.IsNullOrEmpty(p.m_name)) continue;
                 // The count and level suffixes are stripped before matching, for example "Boar x3
                 // [2*]" becomes "Boar".
