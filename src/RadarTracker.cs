@@ -59,8 +59,8 @@ namespace MapRadar
             public int Stars;
         }
 
-        private static readonly Dictionary<UnityEngine.Component, TrackType> Resources =
-            new Dictionary<UnityEngine.Component, TrackType>();
+        private static readonly Dictionary<Component, TrackType> Resources =
+            new Dictionary<Component, TrackType>();
         private static readonly Dictionary<int, Entry> Pins = new Dictionary<int, Entry>();
         private static readonly List<Candidate> Cands = new List<Candidate>();
         private static readonly List<Cluster> Clusters = new List<Cluster>();
@@ -68,7 +68,7 @@ namespace MapRadar
         // Постоянные буферы тика, чтобы не выделять память на каждом проходе.
         private static readonly HashSet<int> Keep = new HashSet<int>();
         private static readonly List<int> ToRemove = new List<int>();
-        private static readonly List<UnityEngine.Component> Dead = new List<UnityEngine.Component>();
+        private static readonly List<Component> Dead = new List<Component>();
 
         private static readonly HashSet<string> LiveKeys = new HashSet<string>();
         private static readonly HashSet<string> PickedKeys = new HashSet<string>();
@@ -94,7 +94,7 @@ namespace MapRadar
         {
         }
 
-        public static void RegisterResource(UnityEngine.Component c)
+        public static void RegisterResource(Component c)
         {
             if (c == null) return;
             var t = TypeDatabase.Get(c.gameObject);
@@ -503,8 +503,7 @@ namespace MapRadar
             // 1) Дерево объектов: все Transform, доступные через поля Minimap.
             var roots = new HashSet<Transform>();
             foreach (FieldInfo f in typeof(Minimap).GetFields(
-                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic
-                | System.Reflection.BindingFlags.Public))
+                BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
             {
                 // Fields that throw on read are skipped. Only values that are a Component or
                 // GameObject become roots.
@@ -586,8 +585,7 @@ namespace MapRadar
                     hideFlags = HideFlags.HideAndDontSave
                 };
                 // A fresh Color array is all (0,0,0,0), so every pixel is fully transparent.
-                Color[] px = new Color[16];
-                tex.SetPixels(px);
+                tex.SetPixels(new Color[16]);
                 tex.Apply();
                 _transparent = Sprite.Create(tex, new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
                 // HideAndDontSave keeps the cached texture and sprite alive across scene loads,
