@@ -259,8 +259,8 @@ namespace MapRadar
         {
             // Biomes 0..8 come in order, then group 99. Group 100 is added only for resources.
             for (int b = 0; b < 9; b++) yield return b;     // биомы по порядку enum'а
-            yield return 99;
-            if (resources) yield return 100;
+            yield return TypeDatabase.NoBiome;
+            if (resources) yield return TypeDatabase.OtherGroup;
         }
 
         private static void TypeList(List<TrackType> list)

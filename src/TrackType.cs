@@ -10,7 +10,7 @@ internal class TrackType
     public string Prefab;        // имя префаба
     public string Display;       // что показать, если иконки нет
     public Sprite Icon;          // иконка
-    public int Biome = 99;
+    public int Biome = TypeDatabase.NoBiome;
     public string BiomeNames = "";
     public TrackKind Kind;       // ресурс или предметы
     public ResCategory Category; // на какой вкладке показывать

@@ -20,9 +20,9 @@ internal static class TypeDatabase
     public static readonly List<TrackType> Mobs = new();
     public static readonly List<TrackType> Resources = new();
 
-    private const int NoBiome = 99;
+    public const int NoBiome = 99;
     // Группа «Остальное» — в самом низу вкладки «Ресурсы».
-    private const int OtherGroup = 100;
+    public const int OtherGroup = 100;
 
     // Биомы в порядке Heightmap.Biome; индекс в этом массиве и есть TrackType.Biome.
     private static readonly Heightmap.Biome[] BiomeOrder =
