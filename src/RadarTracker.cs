@@ -466,8 +466,8 @@ namespace MapRadar
                 if (string.IsNullOrEmpty(p.m_name)) continue;
                 // The count and level suffixes are stripped before matching, for example "Boar x3
                 // [2*]" becomes "Boar".
-                string sp = Suffix.Replace(p.m_name, "");
-                if (labels.Contains(sp)) stale.Add(p);
+                string label = Suffix.Replace(p.m_name, "");
+                if (labels.Contains(label)) stale.Add(p);
             }
             // Removal runs after the scan because RemovePin changes the list being read.
             foreach (Minimap.PinData p in stale) mm.RemovePin(p);
